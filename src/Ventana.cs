@@ -570,7 +570,7 @@ namespace CpmSd {
                         // Forces the status text to repaint, since the copy runs on the window's
                         // own thread and blocks normal painting.
                         Refresh();
-                        slice.Anadir(usuario, f.Nombre, f.Datos, false, f.Fecha);
+                        slice.Anadir(usuario, f.Nombre, f.Datos, f.Sustituye, f.Fecha);
                         hechos++;
                     }
                 } catch (Exception e) {
