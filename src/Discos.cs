@@ -71,7 +71,7 @@ namespace CpmSd
                 throw new ErrorCpm(string.Format(T("{0} is no longer there. Press Refresh."), disco));
             SafeFileHandle h = Kernel32.CreateFile(Ruta(disco.Numero), GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ_WRITE, IntPtr.Zero, OPEN_EXISTING, 0, IntPtr.Zero);
             if (h.IsInvalid) throw new ErrorCpm(string.Format(T("Cannot open {0}: {1}"), disco, new Win32Exception().Message));
-            // Sin búfer: cada lectura y escritura va entera al disco, en sectores.
+            // Búfer de un sector: lecturas y escrituras de sectores enteros van directas al disco.
             var fs = new FileStream(h, FileAccess.ReadWrite, 512);
             try { return new Tarjeta(fs, disco.Bytes / 512, disco.ToString()); }
             catch { fs.Dispose(); throw; }
