@@ -487,9 +487,9 @@ namespace CpmSd {
                 titulo.Text = string.Format(T("Slice {0}"), slice.Numero);
                 // Counts every file in the slice, across all user areas.
                 int en = 0; foreach (ArchivoCpm a in slice.Archivos) en++;
-                // Free space is rounded down to whole KB. The total of 1024 directory entries is
-                // fixed here and not read from the slice.
-                estado.Text = string.Format(T("{0} files in user {1}, {2} in the slice. {3:N0} KB free, {4} of {5} directory entries free."), lista.Items.Count, usuario, en, slice.BytesLibres / 1024, slice.EntradasLibres, 1024);
+                // Free space is rounded down to whole KB. The number of directory entries is the
+                // fixed Slice.Entradas.
+                estado.Text = string.Format(T("{0} files in user {1}, {2} in the slice. {3:N0} KB free, {4} of {5} directory entries free."), lista.Items.Count, usuario, en, slice.BytesLibres / 1024, slice.EntradasLibres, Slice.Entradas);
             }
             // Runs last, so the enabled commands match the rebuilt list and its selection.
             Activa();
