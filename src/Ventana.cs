@@ -486,10 +486,10 @@ namespace CpmSd {
             } else {
                 titulo.Text = string.Format(T("Slice {0}"), slice.Numero);
                 // Counts every file in the slice, across all user areas.
-                int en = 0; foreach (ArchivoCpm a in slice.Archivos) en++;
+                int total = 0; foreach (ArchivoCpm a in slice.Archivos) total++;
                 // Free space is rounded down to whole KB. The number of directory entries is the
                 // fixed Slice.Entradas.
-                estado.Text = string.Format(T("{0} files in user {1}, {2} in the slice. {3:N0} KB free, {4} of {5} directory entries free."), lista.Items.Count, usuario, en, slice.BytesLibres / 1024, slice.EntradasLibres, Slice.Entradas);
+                estado.Text = string.Format(T("{0} files in user {1}, {2} in the slice. {3:N0} KB free, {4} of {5} directory entries free."), lista.Items.Count, usuario, total, slice.BytesLibres / 1024, slice.EntradasLibres, Slice.Entradas);
             }
             // Runs last, so the enabled commands match the rebuilt list and its selection.
             Activa();
